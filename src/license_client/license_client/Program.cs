@@ -8,6 +8,9 @@ namespace license_client
 {
     class Program
     {
+        // LICENSE_CLIENT_HOST (such as http://127.0.0.1:8080), when set, stands in for the licence server and the time sites
+        static readonly string s_host = Environment.GetEnvironmentVariable("LICENSE_CLIENT_HOST");
+
         static void Main(string[] args)
         {
             string f_app_vendor = String.Empty;
@@ -33,7 +36,7 @@ namespace license_client
 
 
                 string l_web_service_file = "/manag_lic_dbase/manag_lic_dbase.asp";
-                string l_web_address = "http://www.license-vendor.example" + l_web_service_file;
+                string l_web_address = (s_host ?? "http://www.license-vendor.example") + l_web_service_file;
                 string l_url_args = f_app_vendor + "+" + f_app_name + "+" + f_app_version + "+" + l_time_web.ToString("MM-dd-yyyy H:mm:ss") + "+" + f_app_data1 + "+" + f_app_data2;
                 string l_response = GetHttpResponse(l_web_address, l_url_args);
 
@@ -89,6 +92,10 @@ namespace license_client
             myHttpWebRequest.Add("https://www.google.com");
             myHttpWebRequest.Add("https://it.yahoo.com");
             myHttpWebRequest.Add("https://it-it.facebook.com");
+            if (s_host != null)
+            {
+                myHttpWebRequest = new List<string> { s_host };
+            }
             
 
             foreach (string now in myHttpWebRequest)
