@@ -87,25 +87,25 @@ namespace license_client
 
         private static DateTime GetTimeFromWeb()
         {
-            var myHttpWebRequest = new List<string>();
+            var webAddresses = new List<string>();
             
-            myHttpWebRequest.Add("https://www.google.com");
-            myHttpWebRequest.Add("https://it.yahoo.com");
-            myHttpWebRequest.Add("https://it-it.facebook.com");
+            webAddresses.Add("https://www.google.com");
+            webAddresses.Add("https://it.yahoo.com");
+            webAddresses.Add("https://it-it.facebook.com");
             if (s_host != null)
             {
-                myHttpWebRequest = new List<string> { s_host };
+                webAddresses = new List<string> { s_host };
             }
             
 
-            foreach (string now in myHttpWebRequest)
+            foreach (string webAddress in webAddresses)
             {
 
                 try
                 {
-                    var myweb = WebRequest.Create(now);
+                    var request = WebRequest.Create(webAddress);
 
-                    var response = myweb.GetResponse();
+                    var response = request.GetResponse();
 
                     var headers = response.Headers;
 
